@@ -113,8 +113,8 @@ namespace DorvoZo.Core
                 _fileLogService.Debug("Loading settings from database...", "LoadSettings", "PrintJobEngine");
 
                 ZPLPath = _settingService.GetSetting(Constants.ZPLFolderPath, "");
-                XPos = _settingService.GetSetting(Constants.XPos, "");
-                YPos = _settingService.GetSetting(Constants.YPos, "");
+                XPos = _settingService.GetSetting(Constants.XPos, "0");
+                YPos = _settingService.GetSetting(Constants.YPos, "0");
                 PrintUsingTCP = bool.Parse(_settingService.GetSetting(Constants.PrintUsingTCP, "true"));
                 UseSFTP = bool.Parse(_settingService.GetSetting(Constants.UseSFTP, "false"));
                 UseWeb = bool.Parse(_settingService.GetSetting(Constants.UseWeb, "false"));

@@ -36,7 +36,7 @@ namespace DorvoZo.Foundation
 
                 if (useOffset)
                 {
-                    string fo = $"FO{XPos},{YPos}^";
+                    string fo = $"FO{XPos},{YPos}";
                     var zplParts = GetZPlParts(ZPLData);
                     int index = zplParts.FindIndex(c => c.StartsWith("FO"));
                     if (index > -1)
@@ -71,7 +71,7 @@ namespace DorvoZo.Foundation
 
             if (useOffset)
             {
-                string fo = $"FO{XPos},{YPos}^";
+                string fo = $"FO{XPos},{YPos}";
                 var zplParts = GetZPlParts(ZPLData);
                 int index = zplParts.FindIndex(c => c.StartsWith("FO"));
                 if (index > -1)
@@ -121,7 +121,7 @@ namespace DorvoZo.Foundation
 
             if (useOffset)
             {
-                string fo = $"FO{XPos},{YPos}^";
+                string fo = $"FO{XPos},{YPos}";
                 var zplParts = GetZPlParts(ZPLData);
                 int index = zplParts.FindIndex(c => c.StartsWith("FO"));
                 if (index > -1)
