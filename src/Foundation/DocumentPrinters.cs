@@ -19,8 +19,6 @@ namespace DorvoZo.Foundation
             using (var document = new PrintDocument { DocumentName = documentName })
             {
                 document.PrinterSettings.PrinterName = printerName;
-                if (!document.PrinterSettings.IsValid)
-                    throw new InvalidPrinterException(document.PrinterSettings);
 
                 int page = 0;
                 document.PrintPage += (sender, e) =>
