@@ -49,13 +49,13 @@ namespace DorvoZo.Tests
             return pages;
         }
 
-        private static Bitmap Page(int width)
+        private static Bitmap Page()
         {
             var page = new Bitmap(400, 300);
             using (var graphics = Graphics.FromImage(page))
             {
                 graphics.Clear(Color.White);
-                graphics.FillRectangle(Brushes.Black, 50, 50, width, 200);
+                graphics.FillRectangle(Brushes.Black, 50, 50, 100, 200);
             }
             return page;
         }
@@ -85,7 +85,7 @@ namespace DorvoZo.Tests
             {
                 engine.AddPrinter("NOCUPS", "", 0, "NoSuchQueue", false);
                 engine.Set("ArchiveAfter", "true");
-                Page(100).Save(Path.Combine(engine.Jobs, "DOC_2.png"), ImageFormat.Png);
+                Page().Save(Path.Combine(engine.Jobs, "DOC_2.png"), ImageFormat.Png);
                 File.Copy(Path.Combine(engine.Jobs, "DOC_2.png"), Path.Combine(engine.Jobs, "NOCUPS_3.png"));
 
                 Assert.Equal(1, PrintedPages(engine));
