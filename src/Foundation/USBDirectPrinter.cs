@@ -43,7 +43,7 @@ namespace DorvoZo.Foundation
         /// </summary>
         public static void SendBytesToPrinter(string printerName, byte[] bytes, int count)
         {
-            if (!OpenPrinter(printerName.Normalize(), out IntPtr hPrinter, IntPtr.Zero))
+            if (!OpenPrinter(printerName, out IntPtr hPrinter, IntPtr.Zero))
                 throw new Win32Exception(Marshal.GetLastWin32Error(), $"Could not open printer '{printerName}'");
 
             try
