@@ -35,6 +35,7 @@ namespace DorvoZo.Tests
         [InlineData("^XA^FO10,20^FDHi^FS^XZ", "5", "6", "^XA^FO5,6^FDHi^FS^XZ")]
         [InlineData("^XA^FO10,20^FDHi^FS^FO30,40^FS^XZ", "5", "6", "^XA^FO5,6^FDHi^FS^FO30,40^FS^XZ")]
         [InlineData("^XA^FT10,20^FDHi^FS^XZ", "5", "6", "^XA^FT10,20^FDHi^FS^XZ")]
+        [InlineData("^XA^FO10,20^FDHi^FS^XZ", "0", "6", "^XA^FO0,6^FDHi^FS^XZ")]
         [InlineData("^XA^FO10,20^FDHi^FS^XZ", "0", "0", "^XA^FO10,20^FDHi^FS^XZ")]
         public void OffsetReplacesTheFirstFieldOrigin(string zpl, string x, string y, string sent)
         {

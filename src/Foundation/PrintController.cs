@@ -32,7 +32,7 @@ namespace DorvoZo.Foundation
 
             try
             {
-                bool useOffset = XPos != "0" && YPos != "0";
+                bool useOffset = XPos != "0" || YPos != "0";
 
                 if (useOffset)
                 {
@@ -67,7 +67,7 @@ namespace DorvoZo.Foundation
             _log.Info($"SendZplOverRaw: Sending to {theIpAddress}:{(port == -1 ? "default" : port.ToString())}", "SendZplOverRaw", "PrintController");
             _log.Debug($"ZPL data size: {ZPLData.Length} characters, Offset: ({XPos}, {YPos})", "SendZplOverRaw", "PrintController");
 
-            bool useOffset = XPos != "0" && YPos != "0";
+            bool useOffset = XPos != "0" || YPos != "0";
 
             if (useOffset)
             {
@@ -117,7 +117,7 @@ namespace DorvoZo.Foundation
             _log.Info($"SendZplOverTcp: Sending via Zebra SDK to {theIpAddress}:{(port == -1 ? "default" : port.ToString())}", "SendZplOverTcp", "PrintController");
             _log.Debug($"ZPL data size: {ZPLData.Length} characters, Offset: ({XPos}, {YPos})", "SendZplOverTcp", "PrintController");
 
-            bool useOffset = XPos != "0" && YPos != "0";
+            bool useOffset = XPos != "0" || YPos != "0";
 
             if (useOffset)
             {
