@@ -14,6 +14,7 @@ namespace DorvoZo.Tests
         [InlineData("local://usb001", 0, "USB_DIRECT://usb001")]
         [InlineData("local://Zebra ZT410", 0, "LOCAL://Zebra ZT410")]
         [InlineData("local:\\\\Zebra ZT410", 0, "LOCAL://Zebra ZT410")]
+        [InlineData("local:\\\\USB001", 0, "USB_DIRECT://USB001")]
         [InlineData("tcp://10.0.0.5:9100", 0, "tcp://10.0.0.5:9100")]
         [InlineData("usb://", 0, null)]
         [InlineData(" ", 9100, null)]

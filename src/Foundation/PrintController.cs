@@ -214,7 +214,7 @@ namespace DorvoZo.Foundation
 
             if (lower.StartsWith("local:\\"))
             {
-                var tail = value.Substring("local:\\".Length);
+                var tail = value.Substring("local:\\".Length).TrimStart('\\');
                 return tail.Trim().StartsWith("usb", StringComparison.OrdinalIgnoreCase)
                     ? NormalizeUsb(tail)
                     : $"LOCAL://{tail.Trim('/', '\\')}";
