@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Docnet.Core;
 using Docnet.Core.Models;
 using DorvoZo.Foundation.Utility;
@@ -90,8 +91,8 @@ namespace DorvoZo.Tests
 
                 Assert.Equal(1, PrintedPages(engine));
                 Engine.WaitFor(() => File.Exists(Path.Combine(AppPaths.ArchiveDirectory, "DOC_2.png")), "the archived image");
-                Engine.WaitFor(() => Directory.GetFiles(engine.Jobs).Length == 0, "the jobs to be handled");
-                Assert.Contains("Printing image file: NOCUPS_3.png", Engine.Log());
+                Engine.WaitFor(() => Regex.Matches(Engine.Log(), "Printing image file: NOCUPS_3.png").Count > 1, "the failed image to be tried again");
+                Assert.Equal(new[] { "NOCUPS_3.png" }, Directory.GetFiles(engine.Jobs).Select(Path.GetFileName));
                 Assert.DoesNotContain("Successfully printed image file: NOCUPS_3.png", Engine.Log());
             }
         }

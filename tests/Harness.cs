@@ -20,6 +20,9 @@ namespace DorvoZo.Tests
         public string Jobs => Path.Combine(Folder, "jobs");
         private string ConnectionString => $"Data Source={Path.Combine(Folder, "dorvozo.db")}";
         private PrintJobEngine _engine;
+        private static readonly string LogFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "DorvoZo.log");
+
+        static Engine() => File.Delete(LogFile); // the counts of log lines below are of this run only
 
         public Engine()
         {
@@ -73,7 +76,7 @@ namespace DorvoZo.Tests
 
         public static string Log()
         {
-            using (var file = new FileStream(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "DorvoZo.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var file = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 return new StreamReader(file).ReadToEnd();
         }
     }

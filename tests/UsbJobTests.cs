@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace DorvoZo.Tests
@@ -40,8 +41,8 @@ namespace DorvoZo.Tests
                 engine.Drop("NOQUEUE_1.zpl", "^XA^XZ");
                 engine.Start();
 
-                Engine.WaitFor(() => Directory.GetFiles(engine.Jobs).Length == 0, "the job to be handled");
-                Assert.Contains("Could not open printer 'NoSuchQueue'", Engine.Log());
+                Engine.WaitFor(() => Regex.Matches(Engine.Log(), "PrintFileAsync: .*Could not open printer 'NoSuchQueue'").Count > 1, "the failed job to be tried again");
+                Assert.True(File.Exists(Path.Combine(engine.Jobs, "NOQUEUE_1.zpl")));
                 Assert.DoesNotContain("Successfully printed ZPL file: NOQUEUE_1.zpl", Engine.Log());
             }
         }

@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using DorvoZo.Foundation.Utility;
 using Xunit;
@@ -38,9 +40,8 @@ namespace DorvoZo.Tests
                 engine.Start();
 
                 Assert.Equal(new[] { "^XA^FO10,10^FDOne^FS^XZ", "^XA^FO20,20^FDTwo^FS^XZ" }, printer.Labels(2));
-                Engine.WaitFor(() => Directory.GetFiles(engine.Jobs).Length == 1, "the job files to be deleted");
-                Assert.True(File.Exists(Path.Combine(engine.Jobs, "RAW1_4.txt")));
-                Assert.Contains("Printer 'UNKNOWNRAW' not found in database, skipping file: UNKNOWNRAW_3.zpl", Engine.Log());
+                Engine.WaitFor(() => Regex.Matches(Engine.Log(), "Printer 'UNKNOWNRAW' not found in database, skipping file: UNKNOWNRAW_3.zpl").Count > 1, "the skipped job to be tried again");
+                Assert.Equal(new[] { "RAW1_4.txt", "UNKNOWNRAW_3.zpl" }, Directory.GetFiles(engine.Jobs).Select(Path.GetFileName).OrderBy(f => f));
             }
         }
 
@@ -58,8 +59,9 @@ namespace DorvoZo.Tests
                 engine.Start();
 
                 Assert.Equal(new[] { "^XA^FDSdk^FS^XZ" }, printer.Labels(1));
-                Engine.WaitFor(() => Engine.Log().Contains("Successfully printed ZPL file: SDKOFF_2.zpl"), "the refused job");
-                Assert.Contains("Zebra.Sdk.Comm.ConnectionException", Engine.Log());
+                Engine.WaitFor(() => Regex.Matches(Engine.Log(), "PrintFileAsync: .*Could not connect to 127.0.0.1:1:").Count > 1, "the refused job to be tried again");
+                Assert.Equal(new[] { "SDKOFF_2.zpl" }, Directory.GetFiles(engine.Jobs).Select(Path.GetFileName));
+                Assert.DoesNotContain("Successfully printed ZPL file: SDKOFF_2.zpl", Engine.Log());
             }
         }
 

@@ -341,6 +341,7 @@ namespace DorvoZo.Core
                 if (printer == null)
                 {
                     _fileLogService.Warning($"Printer '{printerName}' not found in database, skipping file: {fileName}", "PrintFileAsync", "PrintJobEngine");
+                    _filesToProcess.Remove(fileFullName);
                     return;
                 }
 
@@ -454,6 +455,7 @@ namespace DorvoZo.Core
             catch (Exception ex)
             {
                 _fileLogService.Error(ex, "PrintFileAsync", "PrintJobEngine");
+                _filesToProcess.Remove(fileFullName);
             }
         }
 

@@ -162,6 +162,7 @@ namespace DorvoZo.Foundation
             catch (Zebra.Sdk.Comm.ConnectionException ex)
             {
                 _log.Error(ex, "SendZplOverTcp", "PrintController");
+                throw;
             }
             finally
             {
