@@ -35,6 +35,7 @@ namespace DorvoZo.Tests
             using (var engine = Remote(new Engine(), printer, "ftp", "2121"))
             {
                 engine.Set("FTPPassword", "wrong");
+                Directory.CreateDirectory("/home/dorvozo/ftp/done");
                 engine.Start();
                 Engine.WaitFor(() => Engine.Log().Contains("The remote server returned an error: (530)"), "the refused login");
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Text.RegularExpressions;
 using Renci.SshNet;
 
 namespace DorvoZo.Foundation.Utility
@@ -12,18 +13,25 @@ namespace DorvoZo.Foundation.Utility
     {
         private static FileLogService _log => FileLogService.Instance;
 
+        // A file's line in a Unix ("-rw-r--r-- 1 owner group size Mon dd hh:mm name") or DOS ("mm-dd-yy hh:mmPM size name") listing; folders don't match
+        private static readonly Regex FileLine = new Regex(@"^(?:-\S*(?:\s+\S+){7}|\d\S+\s+\S+\s+\d+)\s+(.+)$");
+
         public static void DownloadFtpDirectory(string remoteUri, string localPath, string userName, string password, bool deleteAfterDownload)
         {
             var credentials = new NetworkCredential(userName, password);
             remoteUri = remoteUri.TrimEnd('/') + "/";
 
             var names = new List<string>();
-            using (var response = Request(remoteUri, WebRequestMethods.Ftp.ListDirectory, credentials))
+            using (var response = Request(remoteUri, WebRequestMethods.Ftp.ListDirectoryDetails, credentials))
             using (var reader = new StreamReader(response.GetResponseStream()))
             {
                 string line;
                 while (!string.IsNullOrEmpty(line = reader.ReadLine()))
-                    names.Add(Path.GetFileName(line));
+                {
+                    var file = FileLine.Match(line);
+                    if (file.Success)
+                        names.Add(Path.GetFileName(file.Groups[1].Value));
+                }
             }
 
             Directory.CreateDirectory(localPath);
