@@ -4,7 +4,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using Docnet.Core;
 using Docnet.Core.Models;
 using DorvoZo.Foundation.Utility;
@@ -91,7 +90,7 @@ namespace DorvoZo.Tests
 
                 Assert.Equal(1, PrintedPages(engine));
                 Engine.WaitFor(() => File.Exists(Path.Combine(AppPaths.ArchiveDirectory, "DOC_2.png")), "the archived image");
-                Engine.WaitFor(() => Regex.Matches(Engine.Log(), "Printing image file: NOCUPS_3.png").Count > 1, "the failed image to be tried again");
+                Engine.WaitForSecondTry("Printing image file: NOCUPS_3.png", "the failed image");
                 Assert.Equal(new[] { "NOCUPS_3.png" }, Directory.GetFiles(engine.Jobs).Select(Path.GetFileName));
                 Assert.DoesNotContain("Successfully printed image file: NOCUPS_3.png", Engine.Log());
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using DorvoZo.Core;
@@ -73,6 +74,12 @@ namespace DorvoZo.Tests
                 Thread.Sleep(200);
             }
         }
+
+        /// <summary>
+        /// Waits until a log line matching the pattern has been written twice, i.e. a failed job was tried again
+        /// </summary>
+        public static void WaitForSecondTry(string logPattern, string what) =>
+            WaitFor(() => Regex.Matches(Log(), logPattern).Count > 1, what + " to be tried again");
 
         public static string Log()
         {

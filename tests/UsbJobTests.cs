@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace DorvoZo.Tests
@@ -41,7 +40,7 @@ namespace DorvoZo.Tests
                 engine.Drop("NOQUEUE_1.zpl", "^XA^XZ");
                 engine.Start();
 
-                Engine.WaitFor(() => Regex.Matches(Engine.Log(), "PrintFileAsync: .*Could not open printer 'NoSuchQueue'").Count > 1, "the failed job to be tried again");
+                Engine.WaitForSecondTry("PrintFileAsync: .*Could not open printer 'NoSuchQueue'", "the failed job");
                 Assert.True(File.Exists(Path.Combine(engine.Jobs, "NOQUEUE_1.zpl")));
                 Assert.DoesNotContain("Successfully printed ZPL file: NOQUEUE_1.zpl", Engine.Log());
             }

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Threading;
 using DorvoZo.Foundation.Utility;
 using Xunit;
@@ -40,7 +39,7 @@ namespace DorvoZo.Tests
                 engine.Start();
 
                 Assert.Equal(new[] { "^XA^FO10,10^FDOne^FS^XZ", "^XA^FO20,20^FDTwo^FS^XZ" }, printer.Labels(2));
-                Engine.WaitFor(() => Regex.Matches(Engine.Log(), "Printer 'UNKNOWNRAW' not found in database, skipping file: UNKNOWNRAW_3.zpl").Count > 1, "the skipped job to be tried again");
+                Engine.WaitForSecondTry("Printer 'UNKNOWNRAW' not found in database, skipping file: UNKNOWNRAW_3.zpl", "the skipped job");
                 Assert.Equal(new[] { "RAW1_4.txt", "UNKNOWNRAW_3.zpl" }, Directory.GetFiles(engine.Jobs).Select(Path.GetFileName).OrderBy(f => f));
             }
         }
@@ -59,7 +58,7 @@ namespace DorvoZo.Tests
                 engine.Start();
 
                 Assert.Equal(new[] { "^XA^FDSdk^FS^XZ" }, printer.Labels(1));
-                Engine.WaitFor(() => Regex.Matches(Engine.Log(), "PrintFileAsync: .*Could not connect to 127.0.0.1:1:").Count > 1, "the refused job to be tried again");
+                Engine.WaitForSecondTry("PrintFileAsync: .*Could not connect to 127.0.0.1:1:", "the refused job");
                 Assert.Equal(new[] { "SDKOFF_2.zpl" }, Directory.GetFiles(engine.Jobs).Select(Path.GetFileName));
                 Assert.DoesNotContain("Successfully printed ZPL file: SDKOFF_2.zpl", Engine.Log());
             }
