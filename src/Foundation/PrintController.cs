@@ -17,7 +17,7 @@ namespace DorvoZo.Foundation
     {
         private static FileLogService _log => FileLogService.Instance;
 
-        public static List<string> GetZPlParts(string ZPLData)
+        public static List<string> GetZplParts(string ZPLData)
         {
             return ZPLData.Split('^').ToList();
         }
@@ -37,7 +37,7 @@ namespace DorvoZo.Foundation
                 if (useOffset)
                 {
                     string fo = $"FO{XPos},{YPos}";
-                    var zplParts = GetZPlParts(ZPLData);
+                    var zplParts = GetZplParts(ZPLData);
                     int index = zplParts.FindIndex(c => c.StartsWith("FO"));
                     if (index > -1)
                     {
@@ -72,7 +72,7 @@ namespace DorvoZo.Foundation
             if (useOffset)
             {
                 string fo = $"FO{XPos},{YPos}";
-                var zplParts = GetZPlParts(ZPLData);
+                var zplParts = GetZplParts(ZPLData);
                 int index = zplParts.FindIndex(c => c.StartsWith("FO"));
                 if (index > -1)
                 {
@@ -122,7 +122,7 @@ namespace DorvoZo.Foundation
             if (useOffset)
             {
                 string fo = $"FO{XPos},{YPos}";
-                var zplParts = GetZPlParts(ZPLData);
+                var zplParts = GetZplParts(ZPLData);
                 int index = zplParts.FindIndex(c => c.StartsWith("FO"));
                 if (index > -1)
                 {
