@@ -355,10 +355,10 @@ namespace DorvoZo.Core
 
                     string zplData = await Task.Run(() =>
                     {
-                        using (var reader = File.OpenRead(fileFullName))
-                        using (var sr = new StreamReader(reader))
+                        using (var stream = File.OpenRead(fileFullName))
+                        using (var reader = new StreamReader(stream))
                         {
-                            return sr.ReadToEnd();
+                            return reader.ReadToEnd();
                         }
                     });
 
