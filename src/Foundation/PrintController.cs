@@ -155,11 +155,11 @@ namespace DorvoZo.Foundation
                 connection.Open();
                 _log.Debug("Connection opened, sending data", "SendZplOverTcp", "PrintController");
 
-                byte[] configLabel = Encoding.UTF8.GetBytes(ZPLData);
-                connection.Write(configLabel, 0, configLabel.Length);
+                byte[] bytes = Encoding.UTF8.GetBytes(ZPLData);
+                connection.Write(bytes, 0, bytes.Length);
                 _log.Info("Zebra SDK TCP print job sent successfully", "SendZplOverTcp", "PrintController");
             }
-            catch (Zebra.Sdk.Comm.ConnectionException ex)
+            catch (ConnectionException ex)
             {
                 _log.Error(ex, "SendZplOverTcp", "PrintController");
                 throw;
